@@ -31,6 +31,11 @@ public class ZalbeDexTests
         catch (TargetInvocationException e) { throw e.InnerException; }
     }
 
+    private static FieldInfo Field(string name)
+    {
+        return Program.GetField(name, BindingFlags.NonPublic | BindingFlags.Static);
+    }
+
     private static string Token()
     {
         // The first call writes the token, then its Windows-only ACL step throws under Mono.
@@ -167,16 +172,16 @@ public class ZalbeDexTests
     public void TrayReportsStatusAndExitStopsOwnedBackend()
     {
         Process backend = StartBackend();
-        Program.GetField("backend", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, backend);
+        Field("backend").SetValue(null, backend);
         try
         {
             Call("CreateTray");
             Call("UpdateHealth", true);
-            NotifyIcon tray = (NotifyIcon)Program.GetField("tray", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            NotifyIcon tray = (NotifyIcon)Field("tray").GetValue(null);
             Assert.Equal("DRAMEDEX 执行器 - 等待 BitBrowser", tray.Text);
         }
         finally { Call("StopOwnedBackend"); }
-        Assert.Null(Program.GetField("tray", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null));
+        Assert.Null(Field("tray").GetValue(null));
         Assert.True(WaitFor(() => !(bool)Call("Healthy"), 10));
     }
 }
