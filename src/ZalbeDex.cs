@@ -312,9 +312,9 @@ internal static class ZalbeDex
 
     private static void OpenWeb()
     {
-        string did = LocalDeviceId();
+        string deviceId = LocalDeviceId();
         string url = WebUrl + "?executor=connect";
-        if (!string.IsNullOrEmpty(did)) { url = url + "&device_id=" + Uri.EscapeDataString(did); }
+        if (!string.IsNullOrEmpty(deviceId)) { url = url + "&device_id=" + Uri.EscapeDataString(deviceId); }
         Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
     }
 

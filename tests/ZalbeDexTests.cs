@@ -141,9 +141,9 @@ public class ZalbeDexTests
         {
             try
             {
-                string did = (string)Call("LocalDeviceId");
-                Assert.Equal(File.ReadAllText(Path.Combine(Runtime, "device_id")), did);
-                Assert.Matches("^[0-9a-f]{64}$", did);
+                string deviceId = (string)Call("LocalDeviceId");
+                Assert.Equal(File.ReadAllText(Path.Combine(Runtime, "device_id")), deviceId);
+                Assert.Matches("^[0-9a-f]{64}$", deviceId);
             }
             finally { End(new[] { backend.Id }); }
         }
