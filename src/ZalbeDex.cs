@@ -172,8 +172,7 @@ internal static class ZalbeDex
         trayMenu.Items.Add("检查执行器状态", null, delegate { UpdateHealth(true); });
         trayMenu.Items.Add(new ToolStripSeparator());
         trayMenu.Items.Add("退出执行器", null, delegate { Application.Exit(); });
-        string root = AppDomain.CurrentDomain.BaseDirectory;
-        string iconPath = Path.Combine(root, "ak_logo.ico");
+        string iconPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ak_logo.ico");
         trayIcon = File.Exists(iconPath) ? new Icon(iconPath) : Icon.ExtractAssociatedIcon(Application.ExecutablePath);
         tray = new NotifyIcon();
         tray.Icon = trayIcon;
