@@ -158,7 +158,7 @@ internal static class ZalbeDex
             // doubled again. For example, a"b becomes a\"b.
             byte[] raw = Encoding.UTF8.GetBytes("{\"ticket\":\"" + ticket.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"}");
             req.ContentLength = raw.Length;
-            using (Stream input = req.GetRequestStream()) { input.Write(raw, 0, raw.Length); }
+            using (Stream body = req.GetRequestStream()) { body.Write(raw, 0, raw.Length); }
             using (HttpWebResponse res = (HttpWebResponse)req.GetResponse()) { return res.StatusCode == HttpStatusCode.OK; }
         }
         catch { return false; }
